@@ -189,8 +189,8 @@ namespace LorreRia
                         request.Method = "POST";
                         if (!string.IsNullOrEmpty(app.Username) && !string.IsNullOrEmpty(app.Password))
                         {
-                            request.Credentials = new NetworkCredential(app.Username, app.Password); ;
                             request.UseDefaultCredentials = false;
+                            request.Credentials = new NetworkCredential(app.Username, app.Password); ;
                         }
                         if (!string.IsNullOrEmpty(app.SecurityCookie))
                         {
