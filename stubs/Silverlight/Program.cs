@@ -18,23 +18,20 @@ namespace Silverlight
         public static TextReader Input { get; private set; } = Console.In;
 
         // Usage: Silverlight <application.dll> ["key=value,key=value"] [<page URL>]
-        public static int Main(string[] args)
+        public static void Main(string[] args)
         {
             Start(args[0], args.Length > 1 ? args[1] : "", args.Length > 2 ? args[2] : null);
             Run(Console.In);
             Application.Current.RaiseExit();
             Environment.Exit(0);
-            return 0;
         }
 
-        public static Application Start(string assemblyPath, string initParams, string pageUrl)
+        public static void Start(string assemblyPath, string initParams, string pageUrl)
         {
             var query = pageUrl == null ? "" : new Uri(pageUrl).Query.TrimStart('?');
             HtmlPage.Document.QueryString = Pairs(query.Split('&'), Uri.UnescapeDataString);
             var type = Assembly.LoadFrom(assemblyPath).GetTypes().First(t => t.IsSubclassOf(typeof(Application)));
-            var application = (Application)Activator.CreateInstance(type);
-            application.RaiseStartup(Pairs(initParams.Split(','), v => v));
-            return application;
+            ((Application)Activator.CreateInstance(type)).RaiseStartup(Pairs(initParams.Split(','), v => v));
         }
 
         private static IDictionary<string, string> Pairs(string[] items, Func<string, string> decode)
