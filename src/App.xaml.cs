@@ -30,7 +30,12 @@ namespace LorreRia
             if (!e.InitParams.TryGetValue("TargetFolder", out targetFolder))
             {
                 var query = HtmlPage.Document.QueryString;
-                query.TryGetValue("TargetFolder", out targetFolder);
+                Uri targetUri;
+                // The query string may name a target folder on the hosting page's own server only.
+                if (query.TryGetValue("TargetFolder", out targetFolder)
+                    && !(Uri.TryCreate(targetFolder, UriKind.Absolute, out targetUri)
+                        && Uri.Compare(targetUri, HtmlPage.Document.DocumentUri, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0))
+                    targetFolder = null;
             }
             
             TargetFolder = targetFolder;

@@ -18,6 +18,7 @@ namespace LorreRia
     public partial class Uploading : Page
     {
         private const int FileRequestWaitTimeout = 5 * 60 * 1000; // 5 minutes
+        private const int BlockRetryDelay = 1000; // 1 second
 
         public IList<System.IO.FileInfo> FileItems
         {
@@ -94,7 +95,7 @@ namespace LorreRia
                 
                 progressBarFile.Maximum = m_currentReadStream.Length;
 
-                CurrentFilePath = TargetFolder + fileItem.Name;
+                CurrentFilePath = TargetFolder + Uri.EscapeDataString(fileItem.Name);
                 CurrentFileInfo = fileItem;
                 labelCurrentFile.Content = string.Format("Uploading {0}", fileItem.Name);
 
@@ -176,11 +177,11 @@ namespace LorreRia
                     var buffer2 = utf8.GetBytes(sb2.ToString());
                     ms.Write(buffer2, 0, buffer2.Length);
 
-                    var waitSignal = new AutoResetEvent(false);
                     bool retry = false;
-                    bool wroteSucceed = false;
                     do
                     {
+                        var waitSignal = new AutoResetEvent(false);
+                        bool wroteSucceed = false;
                         var startDT = DateTime.UtcNow;
                         var requestUri = new UriBuilder(this.CurrentFilePath);
 
@@ -247,6 +248,10 @@ namespace LorreRia
 
                         if (waitSignal.WaitOne(FileRequestWaitTimeout))
                             retry = wroteSucceed;
+                        else
+                            request.Abort();
+                        if (!retry)
+                            Thread.Sleep(BlockRetryDelay);
                     }
                     while (!retry);
 

@@ -28,7 +28,8 @@ namespace Silverlight
 
         public static void Start(string assemblyPath, string initParams, string pageUrl)
         {
-            var query = pageUrl == null ? "" : new Uri(pageUrl).Query.TrimStart('?');
+            HtmlPage.Document.DocumentUri = pageUrl == null ? null : new Uri(pageUrl);
+            var query = pageUrl == null ? "" : HtmlPage.Document.DocumentUri.Query.TrimStart('?');
             HtmlPage.Document.QueryString = Pairs(query.Split('&'), Uri.UnescapeDataString);
             var type = Assembly.LoadFrom(assemblyPath).GetTypes().First(t => t.IsSubclassOf(typeof(Application)));
             ((Application)Activator.CreateInstance(type)).RaiseStartup(Pairs(initParams.Split(','), v => v));

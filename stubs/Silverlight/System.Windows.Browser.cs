@@ -1,4 +1,4 @@
-// Stand-in for Silverlight's System.Windows.Browser: the hosting page's query string and script window.
+// Stand-in for Silverlight's System.Windows.Browser: the hosting page's address, query string and script window.
 using System;
 using System.Collections.Generic;
 
@@ -12,6 +12,7 @@ namespace System.Windows.Browser
 
     public class HtmlDocument
     {
+        public Uri DocumentUri { get; internal set; }
         public IDictionary<string, string> QueryString { get; internal set; } = new Dictionary<string, string>();
     }
 

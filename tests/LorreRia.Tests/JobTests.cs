@@ -29,16 +29,20 @@ namespace LorreRia.Tests
         public void StartEnablesUploadingOnlyWithATargetFolder()
         {
             var controls = new[] { "buttonAddFiles", "buttonUploadNow", "buttonExcludeFiles", "listBoxFiles" };
-            foreach (var (initParams, pageUrl) in new[] { (Target, null), ("Username=user", "http://127.0.0.1/page.html?TargetFolder=http%3A%2F%2F127.0.0.1%3A9%2F") })
+            foreach (var (initParams, pageUrl) in new[] { (Target, null), ("Username=user", "http://127.0.0.1:9/page.html?TargetFolder=http%3A%2F%2F127.0.0.1%3A9%2F") })
             {
                 Start(initParams, pageUrl);
                 Assert.Equal("Files can be dropped to list", Find<Label>("labelMessage").Content);
                 Assert.All(controls, name => Assert.True(Find<Control>(name).IsEnabled));
             }
 
-            Start("Username=user", "http://127.0.0.1/page.html");
-            Assert.Equal("Uploading is disabled", Find<Label>("labelMessage").Content);
-            Assert.All(controls, name => Assert.False(Find<Control>(name).IsEnabled));
+            // A query string that names another server than the page's is not taken.
+            foreach (var pageUrl in new[] { "http://127.0.0.1/page.html", "http://127.0.0.1/page.html?TargetFolder=http%3A%2F%2F127.0.0.1%3A9%2F" })
+            {
+                Start("Username=user", pageUrl);
+                Assert.Equal("Uploading is disabled", Find<Label>("labelMessage").Content);
+                Assert.All(controls, name => Assert.False(Find<Control>(name).IsEnabled));
+            }
         }
 
         [Fact]
@@ -113,7 +117,20 @@ namespace LorreRia.Tests
             var file = MakeFile("file.bin", 300000);
             var port = FreePort();
             Start($"TargetFolder=http://127.0.0.1:{port}/files/");
+            // While the port drops every connection, the tries come a pause apart.
+            var listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
             Act($"drop listBoxFiles {file}\nclick buttonUploadNow");
+            var tries = 0;
+            var window = DateTime.UtcNow.AddSeconds(2);
+            WaitFor(() =>
+            {
+                for (; listener.Pending(); tries++)
+                    listener.AcceptTcpClient().Close();
+                return DateTime.UtcNow > window;
+            });
+            listener.Stop();
+            Assert.InRange(tries, 1, 4);
             WaitFor(() => (string)Find<Label>("labelStatus").Content != "");
             StartServer(port);
             WaitFor(() => Find<Label>("labelItemsUploaded") != null);
