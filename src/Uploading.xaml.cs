@@ -119,7 +119,7 @@ namespace LorreRia
             do
             {
                 var bytes = new byte[262144];
-                long must_read_position = inputStream.Position;
+                long blockPosition = inputStream.Position;
 
                 System.IO.MemoryStream ms = new System.IO.MemoryStream();
                 var readSize = inputStream.Read(bytes, 0, bytes.Length);
@@ -139,18 +139,18 @@ namespace LorreRia
                     sb.AppendLine("Content-Disposition: form-data; name=\"Rewrite\"");
                     sb.AppendLine("Content-Type: text/plain");
                     sb.AppendLine();
-                    if (must_read_position == 0)
+                    if (blockPosition == 0)
                         sb.AppendLine("Always");
                     else
                         sb.AppendLine("Never");
                     sb.AppendLine($"--{boundary}");
 
-                    if (must_read_position != 0)         // Если это не первый блок, то указывается смещение как параметр. И размер 
+                    if (blockPosition != 0)         // Если это не первый блок, то указывается смещение как параметр. И размер 
                     {
                         sb.AppendLine("Content-Disposition: form-data; name=\"BlockPos\"");
                         sb.AppendLine("Content-Type: text/plain");
                         sb.AppendLine();
-                        sb.AppendLine(must_read_position.ToString());
+                        sb.AppendLine(blockPosition.ToString());
                         sb.AppendLine($"--{boundary}");
 
                         sb.AppendLine("Content-Disposition: form-data; name=\"BlockSize\"");
@@ -255,7 +255,7 @@ namespace LorreRia
                     }
                     while (!retry);
 
-                    SetProgressAsync(must_read_position, readSize);
+                    SetProgressAsync(blockPosition, readSize);
                 }
                 else
                     finish = true;
