@@ -191,7 +191,7 @@ namespace LorreRia
                         if (!string.IsNullOrEmpty(app.Username) && !string.IsNullOrEmpty(app.Password))
                         {
                             request.UseDefaultCredentials = false;
-                            request.Credentials = new NetworkCredential(app.Username, app.Password); ;
+                            request.Credentials = new NetworkCredential(app.Username, app.Password);
                         }
                         if (!string.IsNullOrEmpty(app.SecurityCookie))
                         {
@@ -224,7 +224,7 @@ namespace LorreRia
                                             if (xmlReader.Read())
                                             {
                                                 var completeDT = DateTime.UtcNow;
-                                                var uploadingSpeedKbPerSec = Convert.ToInt64(readSize / ((long)(completeDT - startDT).TotalMilliseconds + 1) * 1000 / 1024);
+                                                var uploadingSpeedKbPerSec = readSize / ((long)(completeDT - startDT).TotalMilliseconds + 1) * 1000 / 1024;
                                                 this.UploadedSize += readSize;
                                                 this.SetStatusAsync(string.Format("Speed is: {0} Kb/sec", uploadingSpeedKbPerSec));
                                                 wroteSucceed = true;
