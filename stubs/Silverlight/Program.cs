@@ -29,7 +29,7 @@ namespace Silverlight
         public static void Start(string assemblyPath, string initParams, string pageUrl)
         {
             HtmlPage.Document.DocumentUri = pageUrl == null ? null : new Uri(pageUrl);
-            var query = pageUrl == null ? "" : HtmlPage.Document.DocumentUri.Query.TrimStart('?');
+            var query = HtmlPage.Document.DocumentUri?.Query.TrimStart('?') ?? "";
             HtmlPage.Document.QueryString = Pairs(query.Split('&'), Uri.UnescapeDataString);
             var type = Assembly.LoadFrom(assemblyPath).GetTypes().First(t => t.IsSubclassOf(typeof(Application)));
             ((Application)Activator.CreateInstance(type)).RaiseStartup(Pairs(initParams.Split(','), v => v));
