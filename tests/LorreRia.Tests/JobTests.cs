@@ -36,7 +36,7 @@ namespace LorreRia.Tests
                 Assert.All(controls, name => Assert.True(Find<Control>(name).IsEnabled));
             }
 
-            // A query string that names another server than the page's is not taken.
+            // No target folder, or one in the query string on another server than the page's: everything is disabled.
             foreach (var pageUrl in new[] { "http://127.0.0.1/page.html", "http://127.0.0.1/page.html?TargetFolder=http%3A%2F%2F127.0.0.1%3A9%2F" })
             {
                 Start("Username=user", pageUrl);
